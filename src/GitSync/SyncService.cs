@@ -14,10 +14,9 @@ internal sealed class SyncService {
   internal static string Data => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GitSync");
   internal Settings Prepare() {
     Directory.CreateDirectory(Data);
-    var file = Path.Combine(Data, "settings.json");
     var legacy = Path.Combine(Path.GetDirectoryName(Data)!, "Brarelin", "settings.json");
-    var changed = !File.Exists(file);
-    var settings = changed ? new Settings() : JsonSerializer.Deserialize<Settings>(File.ReadAllText(file))!;
+    var changed = !File.Exists(SettingsFile);
+    var settings = changed ? new Settings() : JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsFile))!;
     if (changed && File.Exists(legacy)) {
       var old = JsonSerializer.Deserialize<LegacySettings>(File.ReadAllText(legacy))!;
       old.Projects.ForEach(project => project.Backup = old.BackUpEdits);
@@ -30,7 +29,7 @@ internal sealed class SyncService {
     if (changed) Save(settings);
     return settings;
   }
-  internal void Save(Settings settings) => Write(Path.Combine(Data, "settings.json"), settings);
+  internal void Save(Settings settings) => Write(SettingsFile, settings);
   internal SyncRecord? ReadStatus(Project project) {
     try { return JsonSerializer.Deserialize<SyncRecord>(File.ReadAllText(StatusFile(project))); }
     catch (Exception) { return null; }
@@ -52,9 +51,9 @@ internal sealed class SyncService {
     "Disable" => Disable(),
     "Probe" => Probe(value!),
     "VerifyBackup" => VerifyBackup(project!),
-    "Run" => Locked(() => project == null ? Prepare().Projects : new List<Project> { project }, item => item.Backup && Changed(item.Path) ? Backup(item) : Pull(item)),
-    "Pull" => Locked(() => new List<Project> { project! }, Pull),
-    "Backup" => Locked(() => new List<Project> { project! }, Backup),
+    "Run" => Locked(project == null ? Prepare().Projects : new List<Project> { project }, item => item.Backup && Changed(item.Path) ? Backup(item) : Pull(item)),
+    "Pull" => Locked(new List<Project> { project! }, Pull),
+    "Backup" => Locked(new List<Project> { project! }, Backup),
     _ => throw new ArgumentException("알 수 없는 작업입니다: " + action)
   });
   internal static void Write(string file, object value) {
@@ -63,6 +62,7 @@ internal sealed class SyncService {
     File.WriteAllText(temporary, JsonSerializer.Serialize(value));
     File.Move(temporary, file, true);
   }
+  private static string SettingsFile => Path.Combine(Data, "settings.json");
   private static string StatusFile(Project project) => Path.Combine(Data, "status", project.Id + ".json");
   private static WorkerReply Status() {
     var task = Execute("schtasks", null, null, "/Query", "/TN", TaskName, "/FO", "CSV", "/NH");
@@ -92,14 +92,14 @@ internal sealed class SyncService {
     Git(project.Path, "push", "--dry-run", "--force", "origin", "HEAD:refs/heads/autosync");
     return new WorkerReply();
   }
-  private static WorkerReply Locked(Func<List<Project>> projects, Func<Project, (string State, string Message)> step) {
+  private static WorkerReply Locked(List<Project> projects, Func<Project, (string State, string Message)> step) {
     Directory.CreateDirectory(Data);
     FileStream gate;
     try { gate = new FileStream(Path.Combine(Data, "sync.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
     catch (IOException) { return new WorkerReply { Busy = true }; }
     using (gate) {
       var problems = 0;
-      foreach (var project in projects()) {
+      foreach (var project in projects) {
         (string State, string Message) result;
         try { result = Directory.Exists(project.Path) ? step(project) : ("Error", "missing"); }
         catch (Exception exception) { result = ("Error", exception.Message); }
